@@ -49,6 +49,10 @@ public sealed class ThermalRestoreBehaviour : MonoBehaviour
     private bool _loggedException;
     private string _sceneName = string.Empty;
 
+    public ThermalRestoreBehaviour(IntPtr pointer) : base(pointer)
+    {
+    }
+
     private void Update()
     {
         try
