@@ -1,6 +1,7 @@
 // The start: does the loader's and the game's part on the stand-ins in stubs/, and nothing of the plug-in's own.
 // Arguments: one material each, name,fog,heat[,heatTexture[,shader]]; an empty fog or heat leaves that property off.
 using System;
+using System.Globalization;
 using System.Linq;
 using GTFOThermalRestore;
 using Il2CppInterop.Runtime;
@@ -15,12 +16,12 @@ var materials = args.Select(argument =>
     var material = new Material(shader) { name = parts[0] };
     if (parts.ElementAtOrDefault(1) is { Length: > 0 } fog)
     {
-        material.SetFloat("_FogFalloff", float.Parse(fog, System.Globalization.CultureInfo.InvariantCulture));
+        material.SetFloat("_FogFalloff", float.Parse(fog, CultureInfo.InvariantCulture));
     }
 
     if (parts.ElementAtOrDefault(2) is { Length: > 0 } heat)
     {
-        material.SetFloat("_HeatFalloff", float.Parse(heat, System.Globalization.CultureInfo.InvariantCulture));
+        material.SetFloat("_HeatFalloff", float.Parse(heat, CultureInfo.InvariantCulture));
     }
 
     if (parts.ElementAtOrDefault(3) is { Length: > 0 } heatTexture)
@@ -71,4 +72,4 @@ void Step(string header)
 }
 
 static string Value(Material material, string property) =>
-    material.HasProperty(property) ? material.GetFloat(property).ToString(System.Globalization.CultureInfo.InvariantCulture) : "n/a";
+    material.HasProperty(property) ? material.GetFloat(property).ToString(CultureInfo.InvariantCulture) : "n/a";

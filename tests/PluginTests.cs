@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using GTFOThermalRestore;
 using Player;
 using UnityEngine;
 using UnityEngine.SceneManagement;
