@@ -1,10 +1,5 @@
 using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
-using Il2CppInterop.Runtime.Injection;
-using System;
-using UnityEngine;
 
 namespace GTFOThermalRestore;
 
